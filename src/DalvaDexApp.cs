@@ -262,6 +262,29 @@ namespace BrateLix {
     
     private IDalvaDexAppProperty m_property;
     
+    /// <summary>
+    /// The site proxy is made first and handed to the engine; Release tears them down in the
+    /// reverse order.
+    /// </summary>
+    public unsafe DalvaDexEngineSite(
+        IDalvaDexAppProperty property) {
+        m_property = property;
+        m_nativeSiteProxy = Module1.CreateDalvaDexEngineSiteProxy(this);
+        m_native = Module1.CreatePhotoEngine(m_nativeSiteProxy);
+    }
+    
+    public unsafe IPhotoOutFocusTool* GetOutFocusEngine() {
+        return m_native->GetOutFocusTool();
+    }
+    
+    public unsafe IPhotoSimpleAdjustTool* GetSimpleAdjustEngine() {
+        return m_native->GetSimpleAdjustTool();
+    }
+    
+    public unsafe IPhotoPixelRemoverTool* GetPixelRemoverEngine() {
+        return m_native->GetPixelRemoverTool();
+    }
+    
     private void ReleaseOnPC() {
         this.Release();
     }
