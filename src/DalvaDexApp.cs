@@ -169,9 +169,9 @@ namespace BrateLix {
     }
     
     protected virtual unsafe void Dispose(
-                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0
+                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing
     ) {
-        if (A_0) {
+        if (disposing) {
             m_native = null;
         }
     }
@@ -202,9 +202,9 @@ namespace BrateLix {
     }
     
     protected virtual void Dispose(
-                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0
+                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing
     ) {
-        if (A_0) {
+        if (disposing) {
             this.Release();
         }
     }
@@ -235,9 +235,9 @@ namespace BrateLix {
     }
     
     protected virtual void Dispose(
-                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0
+                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing
     ) {
-        if (A_0) {
+        if (disposing) {
             this.Release();
         }
     }
@@ -435,11 +435,11 @@ namespace BrateLix {
     
     [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions()]
     protected virtual void Dispose(
-                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0
+                [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing
     ) {
         // Both branches end in the same Release, so native resources are freed whether or not the
         // call comes from Dispose().
-        if (A_0) {
+        if (disposing) {
             this.ReleaseOnPC();
         }
         else {
