@@ -269,8 +269,8 @@ namespace BrateLix {
     public unsafe DalvaDexEngineSite(
         IDalvaDexAppProperty property) {
         m_property = property;
-        m_nativeSiteProxy = Module1.CreateDalvaDexEngineSiteProxy(this);
-        m_native = Module1.CreatePhotoEngine(m_nativeSiteProxy);
+        m_nativeSiteProxy = NativeMethods.CreateDalvaDexEngineSiteProxy(this);
+        m_native = NativeMethods.CreatePhotoEngine(m_nativeSiteProxy);
     }
     
     public unsafe IPhotoOutFocusTool* GetOutFocusEngine() {
@@ -302,7 +302,7 @@ namespace BrateLix {
             // has been released.
             IPhotoEngine* engine = m_native;
             if ( engine != null) {
-                Module1.ReleasePhotoEngine(engine);
+                NativeMethods.ReleasePhotoEngine(engine);
                 m_native = null;
             }
             // The engine is released before the site proxy is deleted, so the proxy still exists
@@ -310,8 +310,8 @@ namespace BrateLix {
             proxy = m_nativeSiteProxy;
             if ( proxy != null) {
                 DalvaDexEngineSiteProxy* pSite = proxy;
-                Module1.aat(pSite);
-                Module1.delete(pSite);
+                NativeMethods.aat(pSite);
+                NativeMethods.delete(pSite);
                 m_nativeSiteProxy = null;
             }
         }
@@ -340,7 +340,7 @@ namespace BrateLix {
         char* source = (char*)hglobal.ToPointer();
         // The size passed is length + 1, so length counts characters without the terminator and
         // the buffer must hold one more; for example, length 5 needs room for 6 chars.
-        Module1.wcscpy_s(path, ((uint)(length + ((int)(1)))), source);
+        NativeMethods.wcscpy_s(path, ((uint)(length + ((int)(1)))), source);
         System.IntPtr ptr = new System.IntPtr((source));;
         System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
     }
@@ -376,7 +376,7 @@ namespace BrateLix {
         char* source = (char*)hglobal.ToPointer();
         // Same size rule as the cursor path: the label buffer holds length + 1 chars, the extra
         // one for the terminator.
-        Module1.wcscpy_s(label, ((uint)(length + ((int)(1)))), source);
+        NativeMethods.wcscpy_s(label, ((uint)(length + ((int)(1)))), source);
         System.IntPtr ptr = new System.IntPtr((source));;
         System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
     }

@@ -10,11 +10,11 @@ namespace BrateLix {
   }
   #endregion
   
-  #region Module1
+  #region NativeMethods
   /// <summary>
   /// The module's global functions: the site proxy's creation and its destructor.
   /// </summary>
-  internal static unsafe partial class Module1 {
+  internal static unsafe partial class NativeMethods {
     
     internal static DalvaDexEngineSiteProxy* CreateDalvaDexEngineSiteProxy(
                     DalvaDexEngineSite site) {

@@ -1,8 +1,8 @@
 // Stand-in for the C runtime's functions that the engine site calls, which .NET on this platform
 // does not offer: wcscpy_s and delete.
 namespace BrateLix {
-  #region Module1
-  internal static unsafe partial class Module1 {
+  #region NativeMethods
+  internal static unsafe partial class NativeMethods {
     
     private const int ERANGE = 34;
     

@@ -43,8 +43,8 @@ namespace BrateLix {
   }
   #endregion
   
-  #region Module1
-  internal static unsafe partial class Module1 {
+  #region NativeMethods
+  internal static unsafe partial class NativeMethods {
     
     internal static IPhotoEngine* CreatePhotoEngine(
                     DalvaDexEngineSiteProxy* site) {
