@@ -310,7 +310,7 @@ namespace BrateLix {
             proxy = m_nativeSiteProxy;
             if ( proxy != null) {
                 DalvaDexEngineSiteProxy* pSite = proxy;
-                NativeMethods.aat(pSite);
+                NativeMethods.DestroyDalvaDexEngineSiteProxy(pSite);
                 NativeMethods.delete(pSite);
                 m_nativeSiteProxy = null;
             }

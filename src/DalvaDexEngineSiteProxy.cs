@@ -26,7 +26,7 @@ namespace BrateLix {
     /// <summary>
     /// The proxy's destructor frees only the handle; the memory itself goes with delete.
     /// </summary>
-    internal static void aat(
+    internal static void DestroyDalvaDexEngineSiteProxy(
                     DalvaDexEngineSiteProxy* proxy) {
         proxy->m_site.Free();
     }
