@@ -340,9 +340,8 @@ namespace BrateLix {
         char* source = (char*)hglobal.ToPointer();
         // The size passed is length + 1, so length counts characters without the terminator and
         // the buffer must hold one more; for example, length 5 needs room for 6 chars.
-        NativeMethods.wcscpy_s(path, ((uint)(length + ((int)(1)))), source);
-        System.IntPtr ptr = new System.IntPtr((source));;
-        System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
+        NativeMethods.wcscpy_s(path, (uint)(length + 1), source);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(hglobal);
     }
     
     public virtual int GetLabelTextLength(
@@ -350,7 +349,7 @@ namespace BrateLix {
         string key;
         // viewType 0 selects the before label; every other value, including negatives, selects the
         // after label.
-        if ( viewType==((int)(0))) {
+        if ( viewType==0) {
           key = "IDS_Before";
             }
         else {
@@ -364,7 +363,7 @@ namespace BrateLix {
                     int length, 
                     char* label) {
         string key;
-        if ( viewType==((int)(0))) {
+        if ( viewType==0) {
           key = "IDS_Before";
             }
         else {
@@ -376,9 +375,8 @@ namespace BrateLix {
         char* source = (char*)hglobal.ToPointer();
         // Same size rule as the cursor path: the label buffer holds length + 1 chars, the extra
         // one for the terminator.
-        NativeMethods.wcscpy_s(label, ((uint)(length + ((int)(1)))), source);
-        System.IntPtr ptr = new System.IntPtr((source));;
-        System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
+        NativeMethods.wcscpy_s(label, (uint)(length + 1), source);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(hglobal);
     }
     
     public virtual void UpdateFileInfo(
