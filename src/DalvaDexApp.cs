@@ -296,24 +296,20 @@ namespace BrateLix {
     private unsafe void Release() {
         this.m_property = null;
         
-        {
-            DalvaDexEngineSiteProxy* proxy;
-            // The null checks make a second Release a no-op, since each field is cleared once it
-            // has been released.
-            IPhotoEngine* engine = m_native;
-            if ( engine != null) {
-                NativeMethods.ReleasePhotoEngine(engine);
-                m_native = null;
-            }
-            // The engine is released before the site proxy is deleted, so the proxy still exists
-            // while the engine is torn down.
-            proxy = m_nativeSiteProxy;
-            if ( proxy != null) {
-                DalvaDexEngineSiteProxy* pSite = proxy;
-                NativeMethods.DestroyDalvaDexEngineSiteProxy(pSite);
-                NativeMethods.delete(pSite);
-                m_nativeSiteProxy = null;
-            }
+        // The null checks make a second Release a no-op, since each field is cleared once it
+        // has been released.
+        IPhotoEngine* engine = m_native;
+        if ( engine != null) {
+            NativeMethods.ReleasePhotoEngine(engine);
+            m_native = null;
+        }
+        // The engine is released before the site proxy is deleted, so the proxy still exists
+        // while the engine is torn down.
+        DalvaDexEngineSiteProxy* proxy = m_nativeSiteProxy;
+        if ( proxy != null) {
+            NativeMethods.DestroyDalvaDexEngineSiteProxy(proxy);
+            NativeMethods.delete(proxy);
+            m_nativeSiteProxy = null;
         }
     }
     
