@@ -285,7 +285,7 @@ namespace BrateLix {
         return m_native->GetPixelRemoverTool();
     }
     
-    private void ReleaseOnPC() {
+    private void ReleaseOnDispose() {
         this.Release();
     }
     
@@ -434,7 +434,7 @@ namespace BrateLix {
         // Both branches end in the same Release, so native resources are freed whether or not the
         // call comes from Dispose().
         if (disposing) {
-            this.ReleaseOnPC();
+            this.ReleaseOnDispose();
         }
         else {
             this.Release();
